@@ -153,9 +153,11 @@ public sealed class AcmeCertificateManager
 
     private async Task<AcmeContext> CreateAcmeContextAsync(AppSettings settings, CertificateProvider provider, CancellationToken cancellationToken)
     {
-        var directory = provider == CertificateProvider.LetsEncrypt
-            ? WellKnownServers.LetsEncryptV2
-            : ZeroSslDirectory;
+        var directory = !string.IsNullOrWhiteSpace(settings.AcmeDirectoryUrl)
+            ? new Uri(settings.AcmeDirectoryUrl)
+            : provider == CertificateProvider.LetsEncrypt
+                ? WellKnownServers.LetsEncryptV2
+                : ZeroSslDirectory;
         var keyPem = _settingsRepository.GetAccountKeyPem(settings, provider);
         var accountKey = string.IsNullOrWhiteSpace(keyPem) ? KeyFactory.NewKey(KeyAlgorithm.RS256, 2048) : KeyFactory.FromPem(keyPem);
         var acme = new AcmeContext(directory, accountKey);

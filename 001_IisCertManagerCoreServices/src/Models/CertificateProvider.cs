@@ -1,0 +1,7 @@
+namespace IisCertManager.Core.Models;
+
+public enum CertificateProvider
+{
+    LetsEncrypt,
+    ZeroSsl
+}

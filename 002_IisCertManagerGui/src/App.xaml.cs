@@ -1,0 +1,7 @@
+using System.Windows;
+
+namespace IisCertManager.Gui;
+
+public partial class App : Application
+{
+}
