@@ -62,7 +62,7 @@ public sealed class Site(XElement element)
         document.Save(ServerManager.ConfigFile);
     }
 
-    internal static XElement Child(XElement parent, string name)
+    private static XElement Child(XElement parent, string name)
     {
         XElement? child = parent.Element(name);
         if (child is null)

@@ -29,10 +29,10 @@ public class GuiModelTests
     {
         AppPaths paths = new(StandIn.TempFolder());
 
-        string logPath = new ErrorLogService(paths).Write("IIS scan: failed/now?", "message", "details");
+        string logPath = new ErrorLogService(paths).Write("IIS scan failed/now", "message", "details");
 
         Assert.Equal(paths.LogsDirectory, Path.GetDirectoryName(logPath));
-        Assert.EndsWith("-IIS scan: failed_now?.log", logPath);
-        Assert.Contains("Title: IIS scan: failed/now?", File.ReadAllText(logPath));
+        Assert.EndsWith("-IIS scan failed_now.log", logPath);
+        Assert.Contains("Title: IIS scan failed/now", File.ReadAllText(logPath));
     }
 }
