@@ -16,31 +16,32 @@ public sealed class IisDiscoveryService(SettingsRepository settingsRepository, C
 
         foreach (Site site in serverManager.Sites.OrderBy(site => site.Name, StringComparer.OrdinalIgnoreCase))
         {
-            List<Binding> bindings = site.Bindings
+            IEnumerable<IGrouping<string, Binding>> hosts = site.Bindings
                 .Where(binding => (binding.Protocol is "http" or "https") && !string.IsNullOrWhiteSpace(binding.Host))
-                .ToList();
+                .GroupBy(binding => NormalizeHost(binding.Host))
+                .OrderBy(host => host.Key, StringComparer.Ordinal);
             string physicalPath = Environment.ExpandEnvironmentVariables(site.Applications["/"].VirtualDirectories["/"].PhysicalPath);
 
-            foreach (string host in bindings.Select(binding => NormalizeHost(binding.Host)).Distinct().Order(StringComparer.Ordinal))
+            foreach (IGrouping<string, Binding> host in hosts)
             {
-                Binding? httpBinding = bindings.FirstOrDefault(binding =>
-                    binding.Protocol == "http" && NormalizeHost(binding.Host) == host && binding.BindingInformation.Split(':')[1] == "80");
-                byte[]? hash = bindings.FirstOrDefault(binding =>
-                    binding.Protocol == "https" && NormalizeHost(binding.Host) == host && binding.CertificateHash is { Length: > 0 })?.CertificateHash;
+                Binding? httpBinding = host.FirstOrDefault(binding =>
+                    binding.Protocol == "http" && binding.BindingInformation.Split(':')[1] == "80");
+                byte[]? hash = host.FirstOrDefault(binding =>
+                    binding.Protocol == "https" && binding.CertificateHash is { Length: > 0 })?.CertificateHash;
                 X509Certificate2? certificate = hash is null ? null : _certificateStore.FindByThumbprint(CertificateStoreService.ToThumbprint(hash));
 
                 domains.Add(new IisDomainEndpoint
                 {
-                    Key = host,
+                    Key = host.Key,
                     SiteId = site.Id,
                     SiteName = site.Name,
-                    HostName = host,
+                    HostName = host.Key,
                     PhysicalPath = physicalPath,
                     HttpBindingInformation = httpBinding?.BindingInformation ?? string.Empty,
                     Thumbprint = certificate?.Thumbprint,
                     Subject = certificate?.Subject,
                     NotAfter = certificate?.NotAfter,
-                    DomainSettings = settingsRepository.GetDomainSettings(settings, host)
+                    DomainSettings = settingsRepository.GetDomainSettings(settings, host.Key)
                 });
             }
         }

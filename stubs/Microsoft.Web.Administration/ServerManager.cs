@@ -44,7 +44,19 @@ public sealed class Site(XElement element)
     public long Id => (long)element.Attribute("id")!;
     public string Name => (string?)element.Attribute("name") ?? string.Empty;
     public ObjectState State => (bool?)element.Attribute("serverAutoStart") == false ? ObjectState.Stopped : ObjectState.Started;
-    public BindingCollection Bindings => new(Child(element, "bindings"));
+
+    public BindingCollection Bindings
+    {
+        get
+        {
+            if (element.Element("bindings") is null)
+            {
+                element.Add(new XElement("bindings"));
+            }
+
+            return new BindingCollection(element.Element("bindings")!);
+        }
+    }
 
     public Dictionary<string, Application> Applications => element.Elements("application")
         .ToDictionary(application => (string)application.Attribute("path")!, application => new Application(application));
@@ -60,18 +72,6 @@ public sealed class Site(XElement element)
         XDocument document = XDocument.Load(ServerManager.ConfigFile);
         document.Descendants("site").First(site => (long)site.Attribute("id")! == Id).SetAttributeValue("serverAutoStart", started);
         document.Save(ServerManager.ConfigFile);
-    }
-
-    private static XElement Child(XElement parent, string name)
-    {
-        XElement? child = parent.Element(name);
-        if (child is null)
-        {
-            child = new XElement(name);
-            parent.Add(child);
-        }
-
-        return child;
     }
 }
 
