@@ -398,7 +398,7 @@ public sealed class AcmeCertificateManager
 
     private static string? BuildExceptionDetails(Exception exception)
     {
-        if (exception is AcmeRequestException acmeException)
+        if (exception is AcmeRequestException { Error: not null } acmeException)
         {
             return acmeException.Error.Type + ": " + acmeException.Error.Detail;
         }

@@ -100,7 +100,7 @@ public sealed class DomainVisibilityPreflightService
                 .DistinctBy(NormalizeAddress)
                 .ToList();
         }
-        catch
+        catch when (!cancellationToken.IsCancellationRequested)
         {
             return Array.Empty<IPAddress>();
         }

@@ -123,9 +123,22 @@ public sealed class IisCertificateInstaller
         if (wasRunning)
         {
             site.Stop();
-            WaitForState(site, ObjectState.Stopped, TimeSpan.FromSeconds(20), cancellationToken);
-            site.Start();
+            try
+            {
+                WaitForState(site, ObjectState.Stopped, TimeSpan.FromSeconds(20), cancellationToken);
+            }
+            finally
+            {
+                site.Start();
+            }
+
             WaitForState(site, ObjectState.Started, TimeSpan.FromSeconds(20), cancellationToken);
+            if (site.State != ObjectState.Started)
+            {
+                return Task.FromResult(OperationResult.Fail(
+                    "IIS site did not start after the certificate was installed.",
+                    $"Site {site.Name} ({site.Id}) did not reach Started state. Thumbprint: {certificate.Thumbprint}"));
+            }
         }
 
         return Task.FromResult(OperationResult.Ok(
