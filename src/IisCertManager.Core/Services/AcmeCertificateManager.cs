@@ -118,14 +118,14 @@ public sealed class AcmeCertificateManager
             progress?.Report("Finalizing certificate.");
             var certificateKey = KeyFactory.NewKey(KeyAlgorithm.RS256, 2048);
             var chain = await order.Generate(new CsrInfo { CommonName = identifiers[0] }, certificateKey);
-            var export = Convert.ToHexString(RandomNumberGenerator.GetBytes(16));
-            var pfx = BuildServerCertificatePfx(chain, certificateKey, "IIS " + endpoint.HostName, export);
+            var pfxPassword = Convert.ToHexString(RandomNumberGenerator.GetBytes(16));
+            var pfx = BuildServerCertificatePfx(chain, certificateKey, "IIS " + endpoint.HostName, pfxPassword);
 
             progress?.Report("Importing issuer certificates to LocalMachine\\CA.");
             _certificateStore.ImportIssuerCertificates(chain.Issuers.Select(issuer => issuer.ToDer()));
 
             progress?.Report("Importing certificate to LocalMachine\\My.");
-            var certificate = _certificateStore.ImportPfx(pfx, export);
+            var certificate = _certificateStore.ImportPfx(pfx, pfxPassword);
 
             progress?.Report("Updating IIS HTTPS binding and reloading the site.");
             var installResult = await _installer.InstallAsync(endpoint, certificate, identifiers, cancellationToken);
