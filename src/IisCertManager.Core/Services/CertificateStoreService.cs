@@ -64,6 +64,6 @@ public sealed class CertificateStoreService
 
     public static string ToThumbprint(byte[] hash)
     {
-        return Convert.ToHexString(hash).ToUpperInvariant();
+        return Convert.ToHexString(hash);
     }
 }

@@ -36,7 +36,7 @@ public sealed class IisCertificateInstaller
             if (existingSite is not null)
             {
                 return Task.FromResult(OperationResult.Fail(
-                    $"HTTP binding belongs to another IIS site.",
+                    "HTTP binding belongs to another IIS site.",
                     $"Host {host} is already bound to site {existingSite.Name} ({existingSite.Id})."));
             }
 
@@ -104,7 +104,7 @@ public sealed class IisCertificateInstaller
                 if (existingSite is not null)
                 {
                     return Task.FromResult(OperationResult.Fail(
-                        $"HTTPS binding belongs to another IIS site.",
+                        "HTTPS binding belongs to another IIS site.",
                         $"Host {host} is already bound to site {existingSite.Name} ({existingSite.Id})."));
                 }
 

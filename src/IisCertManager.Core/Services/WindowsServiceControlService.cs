@@ -20,7 +20,7 @@ public sealed class WindowsServiceControlService
                 ServiceControllerStatus status = controller.Status;
                 return new ManagedServiceStatus
                 {
-                    State = (ManagedServiceState)(int)status,
+                    State = (ManagedServiceState)status,
                     CanStart = status == ServiceControllerStatus.Stopped,
                     CanStop = status == ServiceControllerStatus.Running && controller.CanStop
                 };
