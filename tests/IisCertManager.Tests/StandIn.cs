@@ -12,6 +12,7 @@ internal static class StandIn
     // The sample site that stubs/start-hosts.sh serves on iiscm.test and www.iiscm.test.
     public static readonly string SampleSite = Path.Combine(Environment.GetEnvironmentVariable("IIS_STUB_ROOT") ?? "/var/lib/iis-stub", "sites", "sample");
 
+    // Makes SampleSite read IIS_STUB_ROOT on the first call into StandIn, before NewRoot changes it.
     static StandIn()
     {
     }
